@@ -29,6 +29,7 @@ namespace 激光雕刻机
             Bitmap tu = new Bitmap(1, 1);
             if (tu_ != null)
             {
+                tu.Dispose();
                 tu = new Bitmap(tu_);
                 tu_kuan = tu.Width;
                 tu_gao = tu.Height;
@@ -80,6 +81,7 @@ namespace 激光雕刻机
                 }
 
             }
+            tu.Dispose();
             //添加量尺点数据
             for (int i = 0; i < shi_liang.Count; i++)
             {

@@ -29,9 +29,9 @@ namespace 激光雕刻机
             String[] s = SerialPort.GetPortNames();
             She_bei ls = new She_bei();
             SerialPort sp = null;
-            try
+            for (int i = 0; i < s.Length; i++)
             {
-                for (int i = 0; i < s.Length; i++)
+                try
                 {
                     sp = new SerialPort(s[i]);
                     sp.BaudRate = 921600;
@@ -52,12 +52,12 @@ namespace 激光雕刻机
                             }
                         }
                     }
-                    ls.guan_bi();
                 }
-            }
-            catch (Exception e)
-            {
-                MessageBox.Show(e.ToString());
+                catch (Exception e)
+                {
+                    MessageBox.Show(e.ToString());
+                }
+                ls.guan_bi();
             }
             return false;
         }
@@ -98,7 +98,7 @@ namespace 激光雕刻机
             // Pad the image with 0xFF bytes up to the next 1 KB boundary, so that every packet
             // except possibly the last one is full.
             int o = bao.Count % 1024;
-            for (int i = 0; i < 1024 - o; i++)
+            for (int i = 0; i < (1024 - o) % 1024; i++)
             {
                 bao.Add(0xff);
             }

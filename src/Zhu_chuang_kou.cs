@@ -94,6 +94,7 @@ namespace 激光雕刻机
             hou_tai(() =>
             {
                 new Diao_ke().diao_ke(tu, 0, 0, dian, x, y, kuan, gao);
+                tu?.Dispose();
                 xian_shi("雕刻数据已发送");
             });
         }

@@ -86,7 +86,7 @@ namespace 激光雕刻机
             Assert.True(Quan_ju.wan_cheng);
             Assert.Equal(100, Quan_ju.jin_du);
             //补 0xFF 到下一个整 KB
-            byte[] yu_qi = rom.Concat(Enumerable.Repeat((byte)0xFF, 1024 - chang % 1024)).ToArray();
+            byte[] yu_qi = rom.Concat(Enumerable.Repeat((byte)0xFF, (1024 - chang % 1024) % 1024)).ToArray();
             Assert.Equal(yu_qi, File.ReadAllBytes(Path.Combine(mu_lu, "gu_jian.bin")));
         }
 
