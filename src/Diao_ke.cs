@@ -22,7 +22,6 @@ namespace 激光雕刻机
         {
             int dian_yuan_zhuang = 0;
             int dian_yuan_zhuang_kuan = 0;
-            int dian_yuan_shu_zu_zhuang = 0;
             int dian_yuan_shu_zu = 0;
             int tu_kuan = 0;
             int tu_gao = 0;
@@ -62,9 +61,8 @@ namespace 激光雕刻机
                 {
                     for (int j = 0; j < dian_yuan_zhuang_kuan; j++)
                     {
-                        int m2 = 0;
                         byte a = 0;
-                        for (m2 = 0; m2 < 8; m2++)
+                        for (int m2 = 0; m2 < 8; m2++)
                         {
                             // Bits past the image width stay 0 in the last byte of a row.
                             if (j * 8 + m2 < tu_kuan)
@@ -93,12 +91,9 @@ namespace 激光雕刻机
                 bao.Add((byte)(d.Y));
             }
 
-            int bao_xu_hao = 0;
             int fan_huibao_xu_hao = 0;
             int chao_shi_ji_shu = 0;
-            long riqi1 = 0;
-            long riqi2 = 0;
-            riqi1 = DateTime.Now.Ticks;
+            long riqi1 = DateTime.Now.Ticks;
             // Packet 0 is sent unasked. Later packets go out only when the device reports a packet
             // number in state 2.
             fa_song(0);
@@ -133,8 +128,7 @@ namespace 激光雕刻机
             } while (!fa_wan);
            // Engraving starts only after every packet has been sent.
            Quan_ju.she_bei.ming_ling_diao_ke();
-            riqi2 = DateTime.Now.Ticks;
-            riqi1 = riqi2 - riqi1;
+            riqi1 = DateTime.Now.Ticks - riqi1;
             // Ticks are 100 ns each, so dividing by 10000 and then 1000 gives whole seconds.
             riqi1 = riqi1 / 10000 / 1000;
             Debug.WriteLine(riqi1);
@@ -142,7 +136,7 @@ namespace 激光雕刻机
         }
         private void fa_song(int bao_xu_hao)
         {
-            List<byte> fa_dai1 = new List<byte>();
+            List<byte> fa_dai1;
             // A full packet is 6 header bytes, 4000 data bytes and 2 trailing zeros. Bytes 15 and
             // 0xA8 make 0x0FA8 = 4008, the data length plus 8.
             if (bao_xu_hao * 4000 + 4000 < bao.Count)

@@ -103,8 +103,7 @@ namespace 激光雕刻机
                 bao.Add(0xff);
             }
             int x = 0;
-            long b1 = 0, b2 = 0;
-            b1 = DateTime.Now.Ticks;
+            long b1 = DateTime.Now.Ticks;
             //开始升级
             fa_song(0);
             Thread.Sleep(1);
@@ -145,8 +144,7 @@ namespace 激光雕刻机
             } while (!fa_wan);
             //复位
             Quan_ju.she_bei.ming_ling_fu_wei();
-            b2 = DateTime.Now.Ticks;
-            b1 = b2 - b1;
+            b1 = DateTime.Now.Ticks - b1;
             // There are 10,000,000 ticks per second, so this gives the elapsed time in whole
             // seconds.
             b1 = b1/(10000*1000);
@@ -158,7 +156,7 @@ namespace 激光雕刻机
         /// </summary>
         private void fa_song(int bao_xu_hao)
         {
-            List<byte> ls = new List<byte>();
+            List<byte> ls;
             // A packet that ends exactly at the end of the image fails this test and goes through
             // the branch below. For example, with 3072 bytes, packet 2 gets l = 1024 and length
             // 1032, and packet 3 gets l = 0, which ends the transfer.
