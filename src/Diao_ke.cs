@@ -91,7 +91,7 @@ namespace 激光雕刻机
                 bao.Add((byte)(d.Y));
             }
 
-            int fan_huibao_xu_hao = 0;
+            int fan_hui_bao_xu_hao = 0;
             int chao_shi_ji_shu = 0;
             long riqi1 = DateTime.Now.Ticks;
             // Packet 0 is sent unasked. Later packets go out only when the device reports a packet
@@ -104,11 +104,11 @@ namespace 激光雕刻机
                 {
                     // A new requested number is sent at once. The same number is resent only after
                     // about 250 polls of 10 ms, roughly 2.5 s, with no change.
-                    if (fan_huibao_xu_hao != Quan_ju.diao_ke_ji.bao_xu_hao)
+                    if (fan_hui_bao_xu_hao != Quan_ju.diao_ke_ji.bao_xu_hao)
                     {
                         fa_song(Quan_ju.diao_ke_ji.bao_xu_hao);
                         Debug.WriteLine(Quan_ju.diao_ke_ji.bao_xu_hao + " ===");
-                        fan_huibao_xu_hao = Quan_ju.diao_ke_ji.bao_xu_hao;
+                        fan_hui_bao_xu_hao = Quan_ju.diao_ke_ji.bao_xu_hao;
                     }
                     else
                     {
@@ -136,24 +136,24 @@ namespace 激光雕刻机
         }
         private void fa_song(int bao_xu_hao)
         {
-            List<byte> fa_dai1;
+            List<byte> zhen;
             // A full packet is 6 header bytes, 4000 data bytes and 2 trailing zeros. Bytes 15 and
             // 0xA8 make 0x0FA8 = 4008, the data length plus 8.
             if (bao_xu_hao * 4000 + 4000 < bao.Count)
             {
-                fa_dai1 = bao.GetRange(bao_xu_hao * 4000, 4000);
-                fa_dai1.Insert(0, 0xAB);
-                fa_dai1.Insert(1, 0x65);
-                fa_dai1.Insert(2, 15);
-                fa_dai1.Insert(3, 0xA8);
-                fa_dai1.Insert(4, (byte)(bao_xu_hao >> 8));
-                fa_dai1.Insert(5, (byte)bao_xu_hao); //第几个包
-                fa_dai1.Add(0);
-                fa_dai1.Add(0);
+                zhen = bao.GetRange(bao_xu_hao * 4000, 4000);
+                zhen.Insert(0, 0xAB);
+                zhen.Insert(1, 0x65);
+                zhen.Insert(2, 15);
+                zhen.Insert(3, 0xA8);
+                zhen.Insert(4, (byte)(bao_xu_hao >> 8));
+                zhen.Insert(5, (byte)bao_xu_hao); //第几个包
+                zhen.Add(0);
+                zhen.Add(0);
                 if (bao_xu_hao == 200)
                 {
                     if (!diu_bao)
-                        fa_dai1.RemoveAt(44);
+                        zhen.RemoveAt(44);
                     diu_bao = true;
                 }
             }
@@ -161,22 +161,22 @@ namespace 激光雕刻机
             {
                 // A packet number past the end of the data means everything has been sent. That
                 // ends the loop in diao_ke.
-                int zhi_yu_shu_ju_bao = bao.Count - bao_xu_hao * 4000;
-                if (zhi_yu_shu_ju_bao > 0)
+                int chang_du = bao.Count - bao_xu_hao * 4000;
+                if (chang_du > 0)
                 {
                     //数据包还没有发完
-                    fa_dai1 = bao.GetRange(bao_xu_hao * 4000, zhi_yu_shu_ju_bao);
+                    zhen = bao.GetRange(bao_xu_hao * 4000, chang_du);
                     // The length field is again the data length plus 8. For example, 1234
                     // remaining bytes give 1242, sent as 0x04 then 0xDA.
-                    zhi_yu_shu_ju_bao = zhi_yu_shu_ju_bao + 8;
-                    fa_dai1.Insert(0, 0xAB);
-                    fa_dai1.Insert(1, 0x65);
-                    fa_dai1.Insert(2, (byte)(zhi_yu_shu_ju_bao >> 8));
-                    fa_dai1.Insert(3, (byte)zhi_yu_shu_ju_bao);
-                    fa_dai1.Insert(4, (byte)(bao_xu_hao >> 8));
-                    fa_dai1.Insert(5, (byte)bao_xu_hao); //第几个包
-                    fa_dai1.Add(0);
-                    fa_dai1.Add(0);
+                    chang_du = chang_du + 8;
+                    zhen.Insert(0, 0xAB);
+                    zhen.Insert(1, 0x65);
+                    zhen.Insert(2, (byte)(chang_du >> 8));
+                    zhen.Insert(3, (byte)chang_du);
+                    zhen.Insert(4, (byte)(bao_xu_hao >> 8));
+                    zhen.Insert(5, (byte)bao_xu_hao); //第几个包
+                    zhen.Add(0);
+                    zhen.Add(0);
                 }
                 else
                 {
@@ -185,9 +185,9 @@ namespace 激光雕刻机
                     return;
                 }
             }
-           Quan_ju.she_bei.ming_ling_fa_shu_ju(fa_dai1.ToArray());
-            Debug.WriteLine("[]"+fa_dai1[fa_dai1.Count-4]);
-            Debug.WriteLine("[]" + fa_dai1[fa_dai1.Count - 3]);
+           Quan_ju.she_bei.ming_ling_fa_shu_ju(zhen.ToArray());
+            Debug.WriteLine("[]"+zhen[zhen.Count-4]);
+            Debug.WriteLine("[]" + zhen[zhen.Count - 3]);
         }
     }
 }
