@@ -20,9 +20,9 @@ namespace 激光雕刻机
         /// </summary>
         public void diao_ke(Bitmap tu_, int tu_x, int tu_y, List<Point> shi_liang, int shi_liang_x, int shi_liang_y, int shi_liang_kuan, int shi_liang_gao)
         {
-            int dian_yuan_zhuang = 0;
-            int dian_yuan_zhuang_kuan = 0;
-            int dian_yuan_shu_zu = 0;
+            int wei_tu_zi_jie_shu = 0;
+            int mei_hang_zi_jie_shu = 0;
+            int shi_liang_zi_jie_shu = 0;
             int tu_kuan = 0;
             int tu_gao = 0;
             Bitmap tu = new Bitmap(1, 1);
@@ -36,30 +36,30 @@ namespace 激光雕刻机
                 // row, so 60 rows give 180 bytes.
                 if (tu.Width % 8 > 0)
                 {
-                    dian_yuan_zhuang_kuan = tu.Width / 8 + 1;
+                    mei_hang_zi_jie_shu = tu.Width / 8 + 1;
                 }
                 else
                 {
-                    dian_yuan_zhuang_kuan = tu.Width / 8;
+                    mei_hang_zi_jie_shu = tu.Width / 8;
                 }
-                dian_yuan_zhuang = dian_yuan_zhuang_kuan * tu.Height;
+                wei_tu_zi_jie_shu = mei_hang_zi_jie_shu * tu.Height;
             }
-            dian_yuan_shu_zu = shi_liang.Count * 4; //每个量尺点用4个字节表示 X坐标2个字节、Y坐标2个字节
+            shi_liang_zi_jie_shu = shi_liang.Count * 4; //每个量尺点用4个字节表示 X坐标2个字节、Y坐标2个字节
             //任务数据总字节数
-            int zong_shuju_zi_jie_shu = 34 + dian_yuan_zhuang + dian_yuan_shu_zu;
+            int zong_shu_ju_zi_jie_shu = 34 + wei_tu_zi_jie_shu + shi_liang_zi_jie_shu;
 
             // The 34-byte header comes first, then the bitmap at offset 34, then the points at 34
             // plus the bitmap size. For example, 10000 total bytes gives 10000/4094+1 = 3 as the
             // first argument.
-            Quan_ju.she_bei.ming_ling_qing_flash((zong_shuju_zi_jie_shu/4094)+1 , 1, tu_x, tu_y, tu_kuan, tu_gao, 34, Quan_ju.gong_lv_wt,
-                Quan_ju.shen_du_wt, shi_liang_x, shi_liang_y, shi_liang_kuan, shi_liang_gao, 34 + dian_yuan_zhuang, Quan_ju.gong_lv_sl, Quan_ju.shen_du_sl,shi_liang.Count,Quan_ju.diao_ke_ci_shu);
+            Quan_ju.she_bei.ming_ling_qing_flash((zong_shu_ju_zi_jie_shu/4094)+1 , 1, tu_x, tu_y, tu_kuan, tu_gao, 34, Quan_ju.gong_lv_wt,
+                Quan_ju.shen_du_wt, shi_liang_x, shi_liang_y, shi_liang_kuan, shi_liang_gao, 34 + wei_tu_zi_jie_shu, Quan_ju.gong_lv_sl, Quan_ju.shen_du_sl,shi_liang.Count,Quan_ju.diao_ke_ci_shu);
             if (tu_ != null)
             {
                // The leftmost pixel of each group of 8 goes into the top bit.
                byte[] m = new byte[8] { 0x80, 0x40, 0x20, 0x10, 0x08, 0x04, 0x02, 0x01 };
                 for (int i = 0; i < tu_gao; i++)
                 {
-                    for (int j = 0; j < dian_yuan_zhuang_kuan; j++)
+                    for (int j = 0; j < mei_hang_zi_jie_shu; j++)
                     {
                         byte a = 0;
                         for (int m2 = 0; m2 < 8; m2++)
